@@ -28,7 +28,7 @@ namespace LFSRestrictions
         {
             try
             {
-                string path = Environment.CurrentDirectory + "\\Restrictions.txt";
+                string path = System.IO.Path.Combine(Environment.CurrentDirectory, "Restrictions.txt");
 
                 Config cfg = new Config();
                 cfg.Load(path);
@@ -204,7 +204,7 @@ namespace LFSRestrictions
         {
             AddToPlayersList(NPL);
 
-            string path = Environment.CurrentDirectory + "\\Restrictions.txt";
+            string path = System.IO.Path.Combine(Environment.CurrentDirectory, "Restrictions.txt");
 
             Config cfg = new Config();
             cfg.Load(path);
