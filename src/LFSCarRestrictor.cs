@@ -51,13 +51,14 @@ namespace LFSRestrictions
                 InSim.Send_MST_Message("/msg InSimPort: " + port);
                 InSim.Send_MST_Message("/msg " + name + " running!");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
         private void btnClose_Click(object sender, EventArgs e)
         {
-            InSim.Close();
+            if (InSim != null) InSim.Close();
             System.Windows.Forms.Application.Exit();
         }
 
@@ -211,8 +212,11 @@ namespace LFSRestrictions
 
             bool rest = false;
 
-            int weightRestriction = cfg.GetInt32(NPL.CName + " Weight");
-            int intakeRestriction = cfg.GetInt32(NPL.CName + " Intake");
+            int weightRestriction = 0;
+            int intakeRestriction = 0;
+
+            try { weightRestriction = cfg.GetInt32(NPL.CName + " Weight"); } catch (KeyNotFoundException) { }
+            try { intakeRestriction = cfg.GetInt32(NPL.CName + " Intake"); } catch (KeyNotFoundException) { }
 
             if (weightRestriction != 0)
             {

@@ -20,7 +20,7 @@ public class Tests
 
     static Tests()
     {
-        File.WriteAllText("Restrictions.txt", "IP=127.0.0.1\nInSimPort=" + Host.Port + "\nPassword=pw\nName=Restrictor\nXRT Weight=40\nXRT Intake=0\nFZR Weight=0\nFZR Intake=20\n");
+        File.WriteAllText("Restrictions.txt", "IP=127.0.0.1\nInSimPort=" + Host.Port + "\nPassword=pw\nName=Restrictor\nXRT Weight=40\nXRT Intake=0\nFZR Weight=0\nFZR Intake=20\nRB4 Weight=30\n");
         LFSCarRestrictor form = null;
         UI = new Thread(delegate() { Application.Run(form = new LFSCarRestrictor()); });
         UI.Start();
@@ -50,7 +50,7 @@ public class Tests
     [Fact]
     public void RestrictedCarIsSentToSpectate()
     {
-        WaitFor("IS_MST /spec Dee", "npl 1 3 Cal XRT 0 0", "npl 2 4 Dee FZR 0 0");
+        WaitFor("IS_MST /spec Ike", "npl 1 3 Cal XRT 0 0", "npl 2 4 Dee FZR 0 0", "npl 3 3 Ike RB4 0 0");
         Assert.Contains("IS_MST /msg Cal^2 XRT weight restrict 40 kg.\nIS_MST /spec Cal\nIS_MST /msg Dee^2 FZR intake restrict 20%\n", Text());
     }
 
@@ -97,6 +97,9 @@ public class Tests
         Form.Invoke(new MethodInvoker(((Button)Form.Controls["btnClose"]).PerformClick));
         WaitFor("connection closed");
         Assert.True(UI.Join(5000));
+
+        // A form whose start failed holds no InSim: Close still ends the program.
+        typeof(LFSCarRestrictor).GetMethod("btnClose_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new LFSCarRestrictor(), new object[2]);
     }
 
     [Fact]
