@@ -27,7 +27,7 @@ namespace LFSRestrictions
                 {
                     try
                     {
-                        string[] keyValuePairs = line.Split('=');
+                        string[] keyValuePairs = line.Split(new char[] { '=' }, 2);
                         keyValues.Add(keyValuePairs[0], keyValuePairs[1]);
                     }
                     catch { }

@@ -107,7 +107,7 @@ public class Tests
     {
         Config cfg = new Config();
         cfg.Set("s", "old");
-        cfg.Set("s", "text");
+        cfg.Set("s", "te=xt");
         cfg.Set("i", -5);
         cfg.Set("u", (ushort)7);
         cfg.Set("b", true);
@@ -115,7 +115,7 @@ public class Tests
         File.AppendAllText("config.txt", "no pair\n");
 
         cfg = new Config("config.txt");
-        Assert.Equal("text", cfg.GetString("s"));
+        Assert.Equal("te=xt", cfg.GetString("s"));
         Assert.Equal(-5, cfg.GetInt32("i"));
         Assert.Equal(7, cfg.GetUShort("u"));
         Assert.True(cfg.GetBool("b"));
