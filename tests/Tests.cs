@@ -98,7 +98,7 @@ public class Tests
         WaitFor("connection closed");
         Assert.True(UI.Join(5000));
 
-        // A form whose start failed holds no InSim: Close still ends the program.
+        // A form whose start failed holds no InSim: Close must not throw.
         typeof(LFSCarRestrictor).GetMethod("btnClose_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new LFSCarRestrictor(), new object[2]);
     }
 
