@@ -13,7 +13,7 @@ namespace LFSRestrictions
     public partial class LFSCarRestrictor : Form
     {
         private LFS_External.InSim.InSimInterface InSim;
-        private LFS_External.InSim.ConnectionSettings cfg;
+        private LFS_External.InSim.ConnectionSettings settings;
 
         private List<clsConnection> Connections = new List<clsConnection>();
         private List<clsPlayer> Players = new List<LFSRestrictions.clsPlayer>();
@@ -38,9 +38,9 @@ namespace LFSRestrictions
                 string pass = cfg.GetString("Password");
                 string name = cfg.GetString("Name");
 
-                this.cfg = new ConnectionSettings(ip, port, 0, LFS_External.InSim.Flags.InSimFlags.ISF_MCI | LFS_External.InSim.Flags.InSimFlags.ISF_MSO_COLS, '!', 1000, pass, "InSim");
+                this.settings = new ConnectionSettings(ip, port, 0, LFS_External.InSim.Flags.InSimFlags.ISF_MCI | LFS_External.InSim.Flags.InSimFlags.ISF_MSO_COLS, '!', 1000, pass, "InSim");
 
-                InSim = new InSimInterface(this.cfg);
+                InSim = new InSimInterface(this.settings);
                 InSim.Connect();
                 Thread.Sleep(500);
 
